@@ -40,7 +40,8 @@ namespace QueryInEMS
 
         public string GetHtmlContent(string ExpressID, string ValidateCode)
         {
-            return "";
+            this.ValidateCode = ValidateCode;
+            return GetHtmlContent(ExpressID);
         }
 
         public override string GetHtmlContent(string ExpressID)

@@ -35,7 +35,8 @@ namespace QueryInSF
 
         public  string GetHtmlContent(string ExpressID, string ValidateCode)
         {
-            return "";
+            this.ValidateCode = ValidateCode;
+            return GetHtmlContent(ExpressID);
         }
         
         //爬虫执行后返回的网页节选
