@@ -102,6 +102,7 @@ namespace QueryInAPEX
                 content = "";
                 sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(charset));
                 content = sr.ReadToEnd();
+                sr.Close();
 
                 nLength = 0;
                 nLength = content.Length;

@@ -62,6 +62,7 @@ namespace QueryInCCES
                     
                     StreamReader sr = new StreamReader(wr.GetResponseStream(), Encoding.GetEncoding(strEncoding));
                     strHtmlContent = sr.ReadToEnd();
+                    sr.Close();
                     int i_HtmlLen = strHtmlContent.Length;
                     if (i_HtmlLen <= 0)
                     {

@@ -58,6 +58,7 @@ namespace QueryInCRE
                 // page encoding would garble the markers.
                 StreamReader sr = new StreamReader(wResp.GetResponseStream(), Encoding.GetEncoding(charSet));
                 string strReadToEnd = sr.ReadToEnd();
+                sr.Close();
 
                 int iPosition = strReadToEnd.Length;
                 if (iPosition <= 0)

@@ -48,6 +48,7 @@ namespace QueryInCYExp
                 // AnalyseHtml can match.
                 System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.GetEncoding(encodingOfPage));
                 string strLog = sr.ReadToEnd();
+                sr.Close();
                 int strLogLength = strLog.Length;
                 if (strLogLength <= 0)
                 {

@@ -70,6 +70,7 @@ namespace QueryInEMS
 
                 StreamReader sr = new StreamReader(res.GetResponseStream(), Encoding.GetEncoding(encoding));
                 string strRet = sr.ReadToEnd();
+                sr.Close();
 
                 int HtmlLength = strRet.Length;
 
@@ -203,6 +204,7 @@ namespace QueryInEMS
                     string encoding = "gb2312";
                     StreamReader sr = new StreamReader(wr.GetResponseStream(), Encoding.GetEncoding(encoding));
                     string strRet = sr.ReadToEnd();
+                    sr.Close();
 
                     int HtmlLength = strRet.Length;
 

@@ -54,6 +54,7 @@ namespace QueryInFedex
                 // The body is always decoded as UTF-8, whatever the response headers declare.
                 StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(encode));
                 string strHtml = sr.ReadToEnd();
+                sr.Close();
 
                 int iLength = strHtml.Length;
 

@@ -49,6 +49,7 @@ namespace QueryInHTKY
                 // Chinese marker strings, and AnalyseHtml would then find no section.
                 StreamReader srd = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding(sCharset));
                 string strDetailContent = srd.ReadToEnd();
+                srd.Close();
                 int textLength = strDetailContent.Length;
                 if (textLength <= 0)
                 {

@@ -59,6 +59,7 @@ namespace QueryInSF
                 StreamReader SR = new StreamReader(Response.GetResponseStream(), Encoding.GetEncoding(EnCoding));
 
                 string Content = SR.ReadToEnd();
+                SR.Close();
                 int lenght = Content.Length;
 
                 if (lenght <= 0)

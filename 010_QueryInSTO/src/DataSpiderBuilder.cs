@@ -45,10 +45,9 @@ namespace QueryInSTO
                 {
                     return "没有找到该票号对应的数据";
                 }
-                // The reader and response are never disposed here, so each call leaves its
-                // connection to be released by finalization.
                 StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(Charset));
                 string Content = sr.ReadToEnd();
+                sr.Close();
                 int l = Content.Length;
                 if (l > 0)
                 {

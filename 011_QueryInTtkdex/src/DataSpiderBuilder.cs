@@ -68,6 +68,7 @@ namespace QueryInTtkdex
                 ///new一个streamReader，读取response的内容
                 StreamReader objReader = new StreamReader(objResponse.GetResponseStream(), Encoding.GetEncoding(strEncoding));
                 string content = objReader.ReadToEnd();
+                objReader.Close();
 
                 int contentLength = content.Length;
 

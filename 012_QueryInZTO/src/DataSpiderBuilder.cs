@@ -68,6 +68,7 @@ namespace QueryInZTO
                 }
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(encoding));
                 string data = reader.ReadToEnd();
+                reader.Close();
                 int nLen = data.Length;
                 if(nLen <= 0)
                 {
