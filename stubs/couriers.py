@@ -7,12 +7,18 @@ It answers each site's request with that site's page for the waybill, rendered
 from couriers.tsv beside it; a waybill not in the data gets the site's page
 with no result.
 
+EMS and SF first give out a session cookie and a verification-code picture; the
+query answers only for that session's code. The code is random, unless the
+environment variable COURIER_CAPTCHA sets it.
+
     python3 stubs/couriers.py PORT
 """
 import base64
+import http.cookies
 import http.server
 import os
 import secrets
+import struct
 import sys
 import urllib.parse
 
@@ -191,6 +197,97 @@ def ttkdex(req):
         + '\n</table>')
 
 
+# 006 EMS, 009 SF: the search page starts a session, the picture sets its code, the query must bring both back.
+SESSIONS = {}
+DIGITS = ["111101101101111", "010110010010111", "111001111100111", "111001111001111", "101101111001001",
+          "111100111001111", "111100111101111", "111001001001001", "111101111101111", "111101111001111"]
+
+
+def new_session(req, **fields):
+    sid = secrets.token_hex(16)
+    SESSIONS[sid] = dict(fields, code=None)
+    req.out_headers.append(("Set-Cookie", "JSESSIONID=%s; Path=/" % sid))
+    return SESSIONS[sid]
+
+
+def session(req):
+    cookie = http.cookies.SimpleCookie(req.headers.get("Cookie", ""))
+    return SESSIONS.get(cookie["JSESSIONID"].value) if "JSESSIONID" in cookie else None
+
+
+def checked(req, code, **fields):
+    s = session(req)
+    return s is not None and s["code"] is not None and s["code"] == code and all(s[k] == v for k, v in fields.items())
+
+
+def bmp(code, scale=6):
+    """A 24-bit BMP of the code's digits, each drawn from a 3 by 5 pixel font."""
+    width, height = scale * (4 * len(code) + 1), scale * 7
+    pixels = [[(240, 240, 230)] * width for _ in range(height)]
+    for n, digit in enumerate(code):
+        for i, bit in enumerate(DIGITS[int(digit)]):
+            if bit == "1":
+                for y in range(scale * (1 + i // 3), scale * (2 + i // 3)):
+                    for x in range(scale * (1 + 4 * n + i % 3), scale * (2 + 4 * n + i % 3)):
+                        pixels[y][x] = (140, 40, 20)
+    row_size = (3 * width + 3) // 4 * 4
+    data = b"".join(bytes(v for pixel in row for v in pixel).ljust(row_size, b"\0") for row in reversed(pixels))
+    return (b"BM" + struct.pack("<IHHI", 54 + len(data), 0, 0, 54)
+            + struct.pack("<IiiHHIIiiII", 40, width, height, 1, 24, 0, len(data), 2835, 2835, 0, 0) + data)
+
+
+def captcha(req):
+    s = session(req)
+    if s is None:
+        return None
+    s["code"] = os.environ.get("COURIER_CAPTCHA") or "%04d" % secrets.randbelow(10000)
+    req.content_type = "image/bmp"
+    return bmp(s["code"])
+
+
+def ems(req):
+    if req.query.get("reqCode") == "gotoSearch":
+        s = new_session(req, reqCode="query", barcode=secrets.token_hex(8))
+        return page(
+            '<form name="form1" method="get" action="qcgzOutQueryAction.do">\n'
+            '<input type="hidden" name="reqCode" value="{reqCode}">\n'
+            '<input type="hidden" name="myEmsbarCode" value="{barcode}">\n'
+            '邮件号码 <input type="text" name="mailNum"> 验证码 <input type="text" name="F19F0A49886F0B61B907CA2">\n'
+            '<img src="servlet/ImageCaptchaServlet">\n</form>'.format(**s))
+    bill = DATA["EMS"].get(req.query.get("mailNum"))
+    if bill is None or not checked(req, req.query.get("F19F0A49886F0B61B907CA2"),
+                                   reqCode=req.query.get("reqCode"), barcode=req.query.get("myEmsbarCode")):
+        return None
+    # The site writes the spaces inside a value as &nbsp;.
+    cells = [[cell.replace(" ", "&nbsp;") for cell in row] for row in [bill["F"]] + bill["S"]]
+    return page(
+        '<p>您的邮件于<span class="info-e-time">{0}</span>在<span class="info-e-time">{1}</span>'
+        '<span class="info-e-time">{2}</span></p>\n'.format(*cells[0])
+        + '<table>\n<tr><td class="td-tt1">处理时间</td><td class="td-tt1">处理地点</td><td class="td-tt1">邮件状态</td></tr>\n'
+        + rows(cells[1:], '<tr align="center"><td width="150">{0}</td><td align="center">{1}</td>'
+                          '<td align="left">{2}</td></tr>')
+        + '\n</table>\n<form name="form1" method="get" action="qcgzOutQueryAction.do"></form>')
+
+
+def sf_search(req):
+    new_session(req)
+    return page('<form action="result_c2.jsp">运单号 <input type="text" name="tracklist"> '
+                '验证码 <input type="text" name="checkimg"> <img src="getCheckImg"></form>')
+
+
+def sf(req):
+    waybill = req.query.get("tracklist")
+    bill = DATA["SF"].get(waybill)
+    if bill is None or not checked(req, req.query.get("checkimg")):
+        return None
+    return page(
+        '<table>\n<tr><td colspan="3"><a href="#{0}">{0}</a></td></tr>\n'
+        '<tr><td class="bg_new">{1}</td><td class="bg_new">{2}</td><td class="bg_new">{3}</td></tr>\n</table>\n'
+        '<table>\n'.format(waybill, *bill["F"])
+        + rows(bill["S"], '<tr><td align="left" class="font_c">{0}</td><td align="left" class="font_c">{1}</td></tr>')
+        + '\n</table>\n<p>本页创建于顺丰速运</p>')
+
+
 # (method, host, path) -> (page, charset)
 SITES = {
     ("GET", "www.apex100.com", "/postqueryresult.aspx"): (apex, "utf-8"),
@@ -203,6 +300,11 @@ SITES = {
     ("GET", "203.0.113.10:8080", "/sto/index.jsp"): (sto, "gb2312"),
     ("POST", "61.172.202.149:800", "/webquery/index.asp"): (ttkdex, "gb2312"),
     ("GET", "www.zto.cn", "/bill.asp"): (zto, "gb2312"),
+    ("GET", "www.ems.com.cn", "/qcgzOutQueryAction.do"): (ems, "gb2312"),
+    ("GET", "www.ems.com.cn", "/servlet/ImageCaptchaServlet"): (captcha, "gb2312"),
+    ("GET", "embed.sf-express.com", "/sfwebc2_ch/track.jsp"): (sf_search, "gb2312"),
+    ("GET", "embed.sf-express.com", "/sfwebc2_ch/getCheckImg"): (captcha, "gb2312"),
+    ("GET", "embed.sf-express.com", "/sfwebc2_ch/result_c2.jsp"): (sf, "gb2312"),
 }
 
 

@@ -11,12 +11,13 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Starts the stand-in courier sites (stubs/couriers.py) on a free port and points the
-    /// parts' requests at them as the proxy.
+    /// Starts the stand-in courier sites (stubs/couriers.py) on a free port, with a fixed
+    /// verification code, and points the parts' requests at them as the proxy.
     /// </summary>
     public class CourierSites : IDisposable
     {
         public const string NotFound = "没有找到该票号对应的数据";
+        public const string Captcha = "4821";
         private Process m_objServer;
 
         public CourierSites()
@@ -28,6 +29,7 @@ namespace Tests
 
             ProcessStartInfo objStart = new ProcessStartInfo("python3", Path.Combine(StubsFolder(), "couriers.py") + " " + nPort);
             objStart.UseShellExecute = false;
+            objStart.EnvironmentVariables["COURIER_CAPTCHA"] = Captcha;
             m_objServer = Process.Start(objStart);
             for (int i = 0; ; i++)
             {

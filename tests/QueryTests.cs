@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using IQuery;
 using Xunit;
 
 namespace Tests
@@ -38,6 +39,39 @@ namespace Tests
             {
                 CourierSites.AssertCells(new List<string[]> { lstRows[i] }, "00581267", arrRecords[i]);
             }
+        }
+
+        [Fact]
+        public void EmsQueriesWithTheCodeFromItsPicture()
+        {
+            List<string[]> lstRows = CourierSites.Rows("EMS");
+            string strWaybill = lstRows[lstRows.Count - 1][0];
+            QueryInEMS.DataSpiderBuilder objEms = (QueryInEMS.DataSpiderBuilder)CourierSites.Load("EMS");
+            Assert.NotNull(objEms.GetWebImage());
+            CourierSites.AssertCells(lstRows, strWaybill, objEms.GetHtmlContent(strWaybill, CourierSites.Captcha));
+        }
+
+        [Fact]
+        public void SfQueriesWithTheCodeFromItsPicture()
+        {
+            List<string[]> lstRows = CourierSites.Rows("SF");
+            string strWaybill = lstRows[lstRows.Count - 1][0];
+            IQueryExpress objSf = CourierSites.Load("SF");
+            Assert.NotNull(objSf.GetWebImage());
+            objSf.ValidateCode = CourierSites.Captcha;
+            CourierSites.AssertCells(lstRows, strWaybill, objSf.GetHtmlContent(strWaybill));
+        }
+
+        [Theory]
+        [InlineData("EMS")]
+        [InlineData("SF")]
+        public void WrongCodeIsNotFound(string strCourier)
+        {
+            List<string[]> lstRows = CourierSites.Rows(strCourier);
+            IQueryExpress objQuery = CourierSites.Load(strCourier);
+            Assert.NotNull(objQuery.GetWebImage());
+            objQuery.ValidateCode = "1111";
+            Assert.Equal(CourierSites.NotFound, objQuery.GetHtmlContent(lstRows[0][0]));
         }
     }
 }
