@@ -61,7 +61,7 @@ APEX_TARGET = "ctl00$ContentPlaceHolder1$DataList1$ctl01$Linkbutton2"
 
 def apex(req):
     waybill = req.query.get("barcode", "").strip("'")
-    if req.method == "GET":
+    if req.command == "GET":
         state = base64.b64encode(secrets.token_bytes(30)).decode()
         validation = base64.b64encode(secrets.token_bytes(12)).decode()
         APEX_FORMS[state] = validation
@@ -110,8 +110,7 @@ def cre(req):
     if bill is None:
         return None
     records = "\n<tr><td colspan=\"2\">&nbsp;</td></tr>\n".join(
-        "\n".join('<tr><td><font size="2">{0}</font></td><td><div align="center">{1}</div></td></tr>'.format(label, value)
-                  for label, value in zip(CRE_LABELS, record))
+        rows(zip(CRE_LABELS, record), '<tr><td><font size="2">{0}</font></td><td><div align="center">{1}</div></td></tr>')
         for record in bill["S"])
     return page(
         '<form name="form1" method="get" action="Fhwcxselect.jsp">\n'
@@ -145,8 +144,7 @@ def fedex(req):
         return None
     return page(
         '<h2>货件明细内容</h2>\n<table>\n<tr><td colspan="2"><b>货件概要</b></td></tr>\n'
-        + "\n".join('<tr><td><b>{0}</b></td><td>{1}</td></tr>'.format(label, value)
-                    for label, value in zip(FEDEX_LABELS, bill["F"]))
+        + rows(zip(FEDEX_LABELS, bill["F"]), '<tr><td><b>{0}</b></td><td>{1}</td></tr>')
         + '\n</table>\n<table>\n<tr><th>日期</th><th>时间</th><th>地点</th><th>活动</th></tr>\n'
         + rows(bill["S"], '<tr><td><b>{0}</b></td><td>{1}</td><td>{2}</td><td>{3}</td></tr>')
         + '\n</table>\n<input type="button" value="打印" onclick="window.print()">')
@@ -318,7 +316,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
             self.send_error(404)
             return
         length = int(self.headers.get("Content-Length") or 0)
-        self.method = self.command
         self.query = dict(urllib.parse.parse_qsl(url.query))
         self.form = dict(urllib.parse.parse_qsl(self.rfile.read(length).decode("ascii")))
         self.out_headers = []

@@ -110,9 +110,10 @@ namespace Tests
                 }
                 for (int i = 1; i < arrRow.Length; i++)
                 {
-                    int nFound = strFlat.IndexOf(arrRow[i].Replace(" ", ""), nPos, StringComparison.Ordinal);
+                    string strCell = arrRow[i].Replace(" ", "");
+                    int nFound = strFlat.IndexOf(strCell, nPos, StringComparison.Ordinal);
                     Assert.True(nFound >= 0, "\"" + arrRow[i] + "\" missing in:\n" + strText);
-                    nPos = nFound + arrRow[i].Replace(" ", "").Length;
+                    nPos = nFound + strCell.Length;
                 }
             }
         }
