@@ -17,7 +17,11 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows(strCourier);
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            CourierSites.AssertCells(lstRows, strWaybill, CourierSites.Load(strCourier).GetHtmlContent(strWaybill));
+            // Four in a row: a part that keeps its connections runs out of them (two per site).
+            for (int i = 0; i < 4; i++)
+            {
+                CourierSites.AssertCells(lstRows, strWaybill, CourierSites.Load(strCourier).GetHtmlContent(strWaybill));
+            }
         }
 
         [Theory]
@@ -46,9 +50,12 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows("EMS");
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            QueryInEMS.DataSpiderBuilder objEms = (QueryInEMS.DataSpiderBuilder)CourierSites.Load("EMS");
-            Assert.NotNull(objEms.GetWebImage());
-            CourierSites.AssertCells(lstRows, strWaybill, objEms.GetHtmlContent(strWaybill, CourierSites.Captcha));
+            for (int i = 0; i < 4; i++)
+            {
+                QueryInEMS.DataSpiderBuilder objEms = (QueryInEMS.DataSpiderBuilder)CourierSites.Load("EMS");
+                Assert.NotNull(objEms.GetWebImage());
+                CourierSites.AssertCells(lstRows, strWaybill, objEms.GetHtmlContent(strWaybill, CourierSites.Captcha));
+            }
         }
 
         [Fact]
@@ -56,10 +63,13 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows("SF");
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            IQueryExpress objSf = CourierSites.Load("SF");
-            Assert.NotNull(objSf.GetWebImage());
-            objSf.ValidateCode = CourierSites.Captcha;
-            CourierSites.AssertCells(lstRows, strWaybill, objSf.GetHtmlContent(strWaybill));
+            for (int i = 0; i < 4; i++)
+            {
+                IQueryExpress objSf = CourierSites.Load("SF");
+                Assert.NotNull(objSf.GetWebImage());
+                objSf.ValidateCode = CourierSites.Captcha;
+                CourierSites.AssertCells(lstRows, strWaybill, objSf.GetHtmlContent(strWaybill));
+            }
         }
 
         [Theory]
