@@ -162,11 +162,10 @@ namespace QueryInSF
                     {
                         TempStr += "\r\n\r\n-----------监控记录-----------------\r\n\r\n";
                         // Matches are read in pairs, joined on one line. With an odd count, the
-                        // last McGDCR[i+1] throws, and the outer catch turns the whole result into
-                        // the not-found message.
+                        // last match stands alone on its line.
                         for (int i = 0; i < McGDCR.Count; i += 2)
                         {
-                            TempStr += McGDCR[i].Groups["info"].Value + "  " + McGDCR[i+1].Groups["info"].Value + "\r\n";
+                            TempStr += McGDCR[i].Groups["info"].Value + "  " + (i + 1 < McGDCR.Count ? McGDCR[i+1].Groups["info"].Value : "") + "\r\n";
                         }
                     }
                     

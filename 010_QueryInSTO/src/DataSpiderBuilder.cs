@@ -74,16 +74,14 @@ namespace QueryInSTO
         {
             try
             {
-                // Every space is removed, including those inside the history text, so returned
-                // entries run together; "&nbsp;" is dropped after the plain spaces.
+                // Line breaks, tabs and "&nbsp;" are removed; plain spaces stay, so dates, times
+                // and words in the history text keep apart.
                 Content = Content.Replace("\n", "");
                 Content = Content.Replace("\r", "");
                 Content = Content.Replace("\t", "");
-                Content = Content.Replace(" ", "");
                 Content = Content.Replace("&nbsp;", "");
 
-                // Whitespace was stripped above, so the literal marker must also be space-free;
-                // the bare text is tried next for pages without the strong tag.
+                // The bare text is tried next for pages without the strong tag.
                 int BeginPos = Content.IndexOf("<strong>跟踪记录</strong>");
                 if (BeginPos < 0)
                 {
