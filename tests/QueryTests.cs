@@ -17,8 +17,8 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows(strCourier);
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            // Four in a row: a part that keeps its connections runs out of them (two per site).
-            for (int i = 0; i < 4; i++)
+            // Six in a row: a part that keeps its connections runs out of them.
+            for (int i = 0; i < 6; i++)
             {
                 CourierSites.AssertCells(lstRows, strWaybill, CourierSites.Load(strCourier).GetHtmlContent(strWaybill));
             }
@@ -50,7 +50,7 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows("EMS");
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < 6; i++)
             {
                 QueryInEMS.DataSpiderBuilder objEms = (QueryInEMS.DataSpiderBuilder)CourierSites.Load("EMS");
                 Assert.NotNull(objEms.GetWebImage());
@@ -63,7 +63,7 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows("SF");
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < 6; i++)
             {
                 IQueryExpress objSf = CourierSites.Load("SF");
                 Assert.NotNull(objSf.GetWebImage());
