@@ -18,6 +18,8 @@ namespace Tests
     {
         public const string NotFound = "没有找到该票号对应的数据";
         public const string Captcha = "4821";
+        // Queries asked in a row: a part that keeps its connections runs out of them by then.
+        public const int QueriesInARow = 6;
         private Process m_objServer;
 
         public CourierSites()

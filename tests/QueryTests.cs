@@ -17,8 +17,7 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows(strCourier);
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            // Six in a row: a part that keeps its connections runs out of them.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CourierSites.QueriesInARow; i++)
             {
                 CourierSites.AssertCells(lstRows, strWaybill, CourierSites.Load(strCourier).GetHtmlContent(strWaybill));
             }
@@ -50,7 +49,7 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows("EMS");
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CourierSites.QueriesInARow; i++)
             {
                 QueryInEMS.DataSpiderBuilder objEms = (QueryInEMS.DataSpiderBuilder)CourierSites.Load("EMS");
                 Assert.NotNull(objEms.GetWebImage());
@@ -63,7 +62,7 @@ namespace Tests
         {
             List<string[]> lstRows = CourierSites.Rows("SF");
             string strWaybill = lstRows[lstRows.Count - 1][0];
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CourierSites.QueriesInARow; i++)
             {
                 IQueryExpress objSf = CourierSites.Load("SF");
                 Assert.NotNull(objSf.GetWebImage());
