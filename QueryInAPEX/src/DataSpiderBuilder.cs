@@ -37,8 +37,6 @@ namespace QueryInAPEX
         /// </summary>
         public override string GetHtmlContent(string ExpressID)
         {
-            string strInnerText;
-
             try
             {
                 string charset = "utf-8";
@@ -62,8 +60,7 @@ namespace QueryInAPEX
                 sr.Close();
                 response.Close();
 
-                int nLength = content.Length;
-                if (nLength <= 0)
+                if (content.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
@@ -82,8 +79,7 @@ namespace QueryInAPEX
                 string _eventvalidation = content.Substring(nPos, nEndPos - nPos);
 
                 //第三步：组合 POST 请求包
-                string strPostData = "";
-                strPostData = "__VIEWSTATE={0}&__EVENTVALIDATION={1}&__EVENTTARGET={2}";
+                string strPostData = "__VIEWSTATE={0}&__EVENTVALIDATION={1}&__EVENTTARGET={2}";
 
                 // Posting back with this event target imitates a click on the results link; both
                 // hidden values must come from the GET above.
@@ -99,14 +95,11 @@ namespace QueryInAPEX
                     return "没有找到该票号对应的数据";
                 }
 
-                content = "";
                 sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(charset));
                 content = sr.ReadToEnd();
                 sr.Close();
 
-                nLength = 0;
-                nLength = content.Length;
-                if (nLength <= 0)
+                if (content.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
@@ -136,12 +129,11 @@ namespace QueryInAPEX
                 try
                 {
                     m_strExpressID = ExpressID;
-                    strInnerText = AnalyseHtml(content);
-                    return strInnerText;
+                    return AnalyseHtml(content);
                 }
                 catch (System.Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
             }
 

@@ -63,21 +63,18 @@ namespace QueryInCCES
                     StreamReader sr = new StreamReader(wr.GetResponseStream(), Encoding.GetEncoding(strEncoding));
                     strHtmlContent = sr.ReadToEnd();
                     sr.Close();
-                    int i_HtmlLen = strHtmlContent.Length;
-                    if (i_HtmlLen <= 0)
+                    if (strHtmlContent.Length <= 0)
                     {
                         return "没有找到该票号对应的数据";
                     }
                     
-                    string strRtn = "";
                     try
                     {
-                        strRtn = AnalyseHtml(strHtmlContent);
-                        return strRtn;
+                        return AnalyseHtml(strHtmlContent);
                     }
                     catch(Exception eE)
                     {
-                        Console.WriteLine(eE.Message.ToString());
+                        Console.WriteLine(eE.Message);
                     }
                 }
             }
@@ -138,8 +135,7 @@ namespace QueryInCCES
                     MatchCollection mc = regex.Matches(strRtn);
                     if(mc.Count!=0)
                     {
-                        string strMc = "";
-                        strMc = mc[0].Groups["info"].Value;
+                        string strMc = mc[0].Groups["info"].Value;
                         if (strMc != "")
                         {
                             // Each GetTagValue call with ref consumes strMc up to the value it

@@ -38,11 +38,9 @@ namespace QueryInCRE
         {
             try
             {
-                string url = "";
-
                 // The waybill number is URL-encoded with the system default code page before it
                 // goes into the query string. OpenWeb inserts it without encoding.
-                url = string.Format(m_strQueryUrl, Utility.clsUtility.UrlEncode(ExpressID, Encoding.Default));
+                string url = string.Format(m_strQueryUrl, Utility.clsUtility.UrlEncode(ExpressID, Encoding.Default));
 
                 string charSet = "gb2312";
 
@@ -60,21 +58,18 @@ namespace QueryInCRE
                 string strReadToEnd = sr.ReadToEnd();
                 sr.Close();
 
-                int iPosition = strReadToEnd.Length;
-                if (iPosition <= 0)
+                if (strReadToEnd.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
 
                 try
                 {
-                    string strRetrun = AnalyseHtml(strReadToEnd);
-
-                    return strRetrun;
+                    return AnalyseHtml(strReadToEnd);
                 }
                 catch (Exception ex)
                 {
-                    System.Console.WriteLine(ex.Message.ToString());
+                    System.Console.WriteLine(ex.Message);
                 }
             }
             catch (Exception ex)
@@ -135,11 +130,10 @@ namespace QueryInCRE
 
                     string strReturn = "";
 
-                    string strNum = "";
                     // Each GetTagValue call is passed strShow by ref and with true, so the calls
                     // run in sequence down the table; reordering or removing a pair shifts every
                     // later field.
-                    strNum = clsUtility.GetTagValue(ref strShow, "<fontcolor=\"red\">", "</font>", true);
+                    string strNum = clsUtility.GetTagValue(ref strShow, "<fontcolor=\"red\">", "</font>", true);
                     if (strNum.Trim() != "")
                     {
                         // The red-font value sets how many records are read. A non-numeric value

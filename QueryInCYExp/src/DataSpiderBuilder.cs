@@ -34,7 +34,7 @@ namespace QueryInCYExp
             try
             {
                 string encodingOfPage = "gb2312";
-                string postDataStr = "bnos=" + "{0}";
+                string postDataStr = "bnos={0}";
 
                 // The waybill number is URL-encoded before it goes into the form body.
                 string data = string.Format(postDataStr, clsUtility.UrlEncode(ExpressID));
@@ -49,21 +49,17 @@ namespace QueryInCYExp
                 System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.GetEncoding(encodingOfPage));
                 string strLog = sr.ReadToEnd();
                 sr.Close();
-                int strLogLength = strLog.Length;
-                if (strLogLength <= 0)
+                if (strLog.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
-                string AnalyseContent;
-
                 try
                 {
-                    AnalyseContent = AnalyseHtml(strLog);
-                    return AnalyseContent;
+                    return AnalyseHtml(strLog);
                 }
                 catch (Exception se)
                 {
-                    Console.WriteLine(se.Message.ToString());
+                    Console.WriteLine(se.Message);
                 }
             }
             catch (Exception ex)
@@ -121,8 +117,7 @@ namespace QueryInCYExp
                     MatchCollection matches = r.Matches(result);
                     if (matches.Count != 0)
                     {
-                        string temp = "";
-                        temp = matches[0].Groups["info"].Value;
+                        string temp = matches[0].Groups["info"].Value;
                         if (temp != "")
                         {
                             // Each GetTagValue call takes temp by ref, so the same call pattern

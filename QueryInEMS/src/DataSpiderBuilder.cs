@@ -72,24 +72,17 @@ namespace QueryInEMS
                 string strRet = sr.ReadToEnd();
                 sr.Close();
 
-                int HtmlLength = strRet.Length;
-
-                if (HtmlLength > 0)
+                if (strRet.Length > 0)
                 {
                     // The tracking number is kept only after a non-empty page comes back.
                     m_strExpressID = ExpressID;
-                    string tmp = "";
-
                     try
                     {
-                        tmp = strRet;
-
-                        tmp = AnalyseHtml(tmp);
-                        return clsUtility.DeleteHtmlTag(tmp);
+                        return clsUtility.DeleteHtmlTag(AnalyseHtml(strRet));
                     }
                     catch (Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message.ToString());
+                        System.Console.WriteLine(ex.Message);
                     }
 
                 }
@@ -143,11 +136,10 @@ namespace QueryInEMS
                     // came from &nbsp; survive. The removal is also why the row pattern below
                     // reads "<tralign" with no space.
                     str = str.Replace(" ", "").Replace("&nbsp;", " ");
-                    string ret = "";
 
                     // The three identical calls pass str by ref and are expected to pick up three
                     // successive info-e-time spans for the status line.
-                    ret = clsUtility.GetTagValue(ref str, "info-e-time\">", "</span>", true) + " ";
+                    string ret = clsUtility.GetTagValue(ref str, "info-e-time\">", "</span>", true) + " ";
                     ret = ret + clsUtility.GetTagValue(ref str, "info-e-time\">", "</span>", true) + " ";
                     ret = ret + clsUtility.GetTagValue(ref str, "info-e-time\">", "</span>", true);
 
@@ -206,9 +198,7 @@ namespace QueryInEMS
                     string strRet = sr.ReadToEnd();
                     sr.Close();
 
-                    int HtmlLength = strRet.Length;
-
-                    if (HtmlLength > 0)
+                    if (strRet.Length > 0)
                     {
                         m_strReqCode = clsUtility.GetTagValue(ref strRet, "reqCode\" value=\"", "\"", true);
                         m_strMyEmsbarCode = clsUtility.GetTagValue(ref strRet, "myEmsbarCode\" value=\"", "\"", true);

@@ -35,11 +35,9 @@ namespace QueryInFedex
         {
             try
             {
-                string url = "";
-
                 // The tracking number is URL-encoded with Encoding.Default here, while OpenWeb
                 // inserts it unencoded.
-                url = string.Format(m_strQueryUrl, clsUtility.UrlEncode(ExpressID,Encoding.Default));
+                string url = string.Format(m_strQueryUrl, clsUtility.UrlEncode(ExpressID,Encoding.Default));
 
 
                 string encode = "utf-8" ;
@@ -56,23 +54,19 @@ namespace QueryInFedex
                 string strHtml = sr.ReadToEnd();
                 sr.Close();
 
-                int iLength = strHtml.Length;
-
-                if (iLength <= 0)
+                if (strHtml.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
-                string strContent;
                 try
                 {
                     // If parsing throws, the message is written to the console and control falls
                     // through to the final "not found" return.
-                    strContent = AnalyseHtml(strHtml);
-                    return strContent;
+                    return AnalyseHtml(strHtml);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
             }
             catch (Exception ex)

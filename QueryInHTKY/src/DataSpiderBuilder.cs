@@ -26,18 +26,16 @@ namespace QueryInHTKY
 
         public override void OpenWeb(string ExpressID)
         {
-            string strUrl = string.Format(m_strQueryUrl, ExpressID) ;
-            clsUtility.OpenURL(strUrl);
+            clsUtility.OpenURL(string.Format(m_strQueryUrl, ExpressID));
         }
 
         public override string GetHtmlContent(string ExpressID)
         {
             try
             {
-                string strSearchUrl = "";
                 // The waybill number is URL-encoded with the system default encoding before it
                 // goes into the query string. OpenWeb inserts it unencoded.
-                strSearchUrl = string.Format(m_strQueryUrl,  clsUtility.UrlEncode(ExpressID, Encoding.Default));
+                string strSearchUrl = string.Format(m_strQueryUrl,  clsUtility.UrlEncode(ExpressID, Encoding.Default));
 
                 string sCharset = "gb2312";
                 System.Net.WebResponse response = clsUtility.GetResponse(strSearchUrl);
@@ -50,8 +48,7 @@ namespace QueryInHTKY
                 StreamReader srd = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding(sCharset));
                 string strDetailContent = srd.ReadToEnd();
                 srd.Close();
-                int textLength = strDetailContent.Length;
-                if (textLength <= 0)
+                if (strDetailContent.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
@@ -60,12 +57,11 @@ namespace QueryInHTKY
                     //解析
                     try
                     {
-                        string result = AnalyseHtml(strDetailContent);
-                        return result;
+                        return AnalyseHtml(strDetailContent);
                     }
                     catch (Exception exp)
                     {
-                        System.Console.WriteLine(exp.Message.ToString());
+                        System.Console.WriteLine(exp.Message);
                     }
                 }
             }

@@ -60,9 +60,7 @@ namespace QueryInSF
 
                 string Content = SR.ReadToEnd();
                 SR.Close();
-                int lenght = Content.Length;
-
-                if (lenght <= 0)
+                if (Content.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
@@ -73,15 +71,13 @@ namespace QueryInSF
                         // Set before AnalyseHtml, which builds its start marker from this waybill
                         // number.
                         m_strExpressID = ExpressID;
-                        string NewContent = AnalyseHtml(Content);
-
-                        return clsUtility.DeleteHtmlTag(NewContent);
+                        return clsUtility.DeleteHtmlTag(AnalyseHtml(Content));
                     }
                     catch (System.Exception Exc)
                     {
                         // Errors are only written to the console; the caller gets the not-found
                         // text from the final return.
-                        Console.WriteLine(Exc.Message.ToString());
+                        Console.WriteLine(Exc.Message);
                     }
                 }
             }

@@ -34,10 +34,9 @@ namespace QueryInSTO
         {
             try
             {
-                string StrSearch = "";
                 // The number is URL-encoded with the machine's default ANSI code page, while the
                 // reply is always read as gb2312 below.
-                StrSearch = string.Format(m_strQueryUrl, clsUtility.UrlEncode(ExpressID, Encoding.Default));
+                string StrSearch = string.Format(m_strQueryUrl, clsUtility.UrlEncode(ExpressID, Encoding.Default));
                 string Charset = "gb2312";
 
                 WebResponse response = clsUtility.GetResponse(StrSearch);
@@ -48,18 +47,15 @@ namespace QueryInSTO
                 StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(Charset));
                 string Content = sr.ReadToEnd();
                 sr.Close();
-                int l = Content.Length;
-                if (l > 0)
+                if (Content.Length > 0)
                 {
-                    string strRes = "";
                     try
                     {
-                        strRes = AnalyseHtml(Content);
-                        return strRes;
+                        return AnalyseHtml(Content);
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine(ex.Message.ToString());
+                        Console.WriteLine(ex.Message);
                     }
                 }
             }
@@ -109,8 +105,7 @@ namespace QueryInSTO
 
                 if (strResultHtml != "")
                 {
-                    strResultHtml = clsUtility.DeleteHtmlTag(strResultHtml);
-                    return strResultHtml;
+                    return clsUtility.DeleteHtmlTag(strResultHtml);
                 }
                 else
                 {

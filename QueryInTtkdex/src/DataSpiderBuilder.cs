@@ -70,25 +70,21 @@ namespace QueryInTtkdex
                 string content = objReader.ReadToEnd();
                 objReader.Close();
 
-                int contentLength = content.Length;
-
-                if (contentLength <= 0)
+                if (content.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
                 else
                 {
-                    string strResult;
                     try
                     {
-                        strResult = AnalyseHtml(content);
-                        return strResult;
+                        return AnalyseHtml(content);
                     }
                     catch (System.Exception ex)
                     {
                         // A parse failure is only written to the console and falls through to the
                         // not-found message below.
-                        System.Console.WriteLine(ex.Message.ToString());
+                        System.Console.WriteLine(ex.Message);
                     }
 
                 }

@@ -53,9 +53,7 @@ namespace QueryInZTO
         {
             try
             {
-                string url = "";
-
-                url = string.Format(m_strQueryUrl, clsUtility.UrlEncode(ExpressID, Encoding.Default));
+                string url = string.Format(m_strQueryUrl, clsUtility.UrlEncode(ExpressID, Encoding.Default));
                    
                 // The page is decoded as gb2312; a response in another encoding would garble the
                 // Chinese markers and fail the search.
@@ -69,22 +67,18 @@ namespace QueryInZTO
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(encoding));
                 string data = reader.ReadToEnd();
                 reader.Close();
-                int nLen = data.Length;
-                if(nLen <= 0)
+                if(data.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
                 
-                string strInfo;
-			
                 try
                 {
-                    strInfo = AnalyseHtml(data);
-                    return strInfo;
+                    return AnalyseHtml(data);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());	
+                    Console.WriteLine(ex.Message);	
                 }
             }
             catch (Exception exReader)
