@@ -66,10 +66,10 @@ namespace QueryInAPEX
                 }
 
                 //第二步：分析 POST 查询页面
-                string viewStateInpuntFlag = "id=\"__VIEWSTATE\" value=\"";
+                string viewStateInputFlag = "id=\"__VIEWSTATE\" value=\"";
                 // If the marker is missing, IndexOf gives -1 and Substring throws; the outer catch
                 // turns that into the not-found text.
-                int nPos = content.IndexOf(viewStateInpuntFlag) + viewStateInpuntFlag.Length;
+                int nPos = content.IndexOf(viewStateInputFlag) + viewStateInputFlag.Length;
                 int nEndPos = content.IndexOf("\"", nPos);
                 string _viewstate = content.Substring(nPos, nEndPos - nPos);
 
@@ -83,13 +83,13 @@ namespace QueryInAPEX
 
                 // Posting back with this event target imitates a click on the results link; both
                 // hidden values must come from the GET above.
-                string postUrl = string.Format(strPostData, clsUtility.UrlEncode(_viewstate), //viewstate
+                string postForm = string.Format(strPostData, clsUtility.UrlEncode(_viewstate), //viewstate
                  clsUtility.UrlEncode(_eventvalidation), //eventvalidation
                 clsUtility.UrlEncode("ctl00$ContentPlaceHolder1$DataList1$ctl01$Linkbutton2")); //eventtarget
 
                 // The form goes to the same URL as the GET, so the waybill number stays in the
                 // query string.
-                response = clsUtility.GetResponse(url, postUrl, "POST");
+                response = clsUtility.GetResponse(url, postForm, "POST");
                 if (response == null)
                 {
                     return "没有找到该票号对应的数据";

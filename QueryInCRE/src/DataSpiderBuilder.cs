@@ -55,17 +55,17 @@ namespace QueryInCRE
                 // The response is decoded as gb2312 and not from its headers, so a change in the
                 // page encoding would garble the markers.
                 StreamReader sr = new StreamReader(wResp.GetResponseStream(), Encoding.GetEncoding(charSet));
-                string strReadToEnd = sr.ReadToEnd();
+                string strHtml = sr.ReadToEnd();
                 sr.Close();
 
-                if (strReadToEnd.Length <= 0)
+                if (strHtml.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
 
                 try
                 {
-                    return AnalyseHtml(strReadToEnd);
+                    return AnalyseHtml(strHtml);
                 }
                 catch (Exception ex)
                 {

@@ -47,15 +47,15 @@ namespace QueryInCYExp
                 // The reply is decoded as gb2312 so that the Chinese markers searched for in
                 // AnalyseHtml can match.
                 System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.GetEncoding(encodingOfPage));
-                string strLog = sr.ReadToEnd();
+                string strHtml = sr.ReadToEnd();
                 sr.Close();
-                if (strLog.Length <= 0)
+                if (strHtml.Length <= 0)
                 {
                     return "没有找到该票号对应的数据";
                 }
                 try
                 {
-                    return AnalyseHtml(strLog);
+                    return AnalyseHtml(strHtml);
                 }
                 catch (Exception se)
                 {

@@ -150,18 +150,18 @@ namespace QueryInSF
                     }
 
                     // The lazy group stops at the first closing td, so each match holds one cell.
-                    string RegstrGDCR = "left\" class=\"font_c\">(?<info>.*?)</td>";
-                    Regex ReGRegationGDCR = new Regex(RegstrGDCR, RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                    MatchCollection McGDCR = ReGRegationGDCR.Matches(sResult);
+                    string RegstrRecord = "left\" class=\"font_c\">(?<info>.*?)</td>";
+                    Regex RegexRecord = new Regex(RegstrRecord, RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    MatchCollection McRecord = RegexRecord.Matches(sResult);
 
-                    if (McGDCR.Count != 0)
+                    if (McRecord.Count != 0)
                     {
                         TempStr += "\r\n\r\n-----------监控记录-----------------\r\n\r\n";
                         // Matches are read in pairs, joined on one line. With an odd count, the
                         // last match stands alone on its line.
-                        for (int i = 0; i < McGDCR.Count; i += 2)
+                        for (int i = 0; i < McRecord.Count; i += 2)
                         {
-                            TempStr += McGDCR[i].Groups["info"].Value + "  " + (i + 1 < McGDCR.Count ? McGDCR[i+1].Groups["info"].Value : "") + "\r\n";
+                            TempStr += McRecord[i].Groups["info"].Value + "  " + (i + 1 < McRecord.Count ? McRecord[i+1].Groups["info"].Value : "") + "\r\n";
                         }
                     }
                     
